@@ -350,7 +350,7 @@ namespace PelmeVan
 				{
 					// The decoded block starts with the byte order mark as its first character,
 					// and here it is cut off before display. On the Unix branch above it is left
-					// in the text.
+					// in the text, and OnOKXMLEditButtonClicked drops it before saving.
 					newBuffer.Text = DisplayString(Encoding.Unicode.GetString(lrf.XMLInfoBlock).Substring(1));
             	}
 				xmlEditTextView.Buffer = newBuffer;
@@ -398,9 +398,9 @@ namespace PelmeVan
 		public void OnOKXMLEditButtonClicked(object o, EventArgs args)
 		{
 			// A U+FEFF byte order mark goes in front of the text so that XmlTextReader reads the
-			// bytes as UTF-16. The same bytes, mark included, are the ones stored back into the
-			// LRF file.
-			byte[] utfEncodedBytes = Encoding.Unicode.GetBytes("\uFEFF" + AcceptString(xmlEditTextView.Buffer.Text));
+			// bytes as UTF-16. A mark the text still holds (on Unix it is left in for display) is
+			// dropped first, so the bytes stored back into the LRF file carry exactly one.
+			byte[] utfEncodedBytes = Encoding.Unicode.GetBytes("\uFEFF" + AcceptString(xmlEditTextView.Buffer.Text).TrimStart('\uFEFF'));
 			MemoryStream memStream = new MemoryStream(utfEncodedBytes);
 			System.Xml.XmlTextReader reader;
 			try
