@@ -102,6 +102,8 @@ namespace PelmeVan
 				configSaved = true;
 				librieRootDir = config.GetString("//BookListGen//Preferences//set[@key='rootdir']");
 				sortType = (uint)config.GetInt("//BookListGen//Preferences//set[@key='sortorder']");
+				// As in OnPreferencesOkButtonClicked, rows can be dragged only in the stored order.
+				booklist.Reorderable = (sortType == 0);
 				librieFileStructure = new PelmeVan.Utils.LibrieFileStructure(librieRootDir);
 				initializeList();
 				preferencesWindow.Hide();
