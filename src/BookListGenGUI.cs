@@ -422,7 +422,7 @@ namespace PelmeVan
 					DialogFlags.DestroyWithParent,
 					MessageType.Error,
 					ButtonsType.Cancel,
-					DisplayString("XML could not be validated: " + e.Message));
+					DisplayString("XML could not be validated: " + System.Security.SecurityElement.Escape(e.Message)));
 				errorDialog.Run();
 				errorDialog.Destroy();
 				return;
@@ -868,7 +868,7 @@ namespace PelmeVan
 						MessageType.Error,
 						ButtonsType.Close,
 						DisplayString("Error occurred while parsing XML block in LRF file '" + curFile + "'\n\nReason: " +
-							e.Message + "\n\n The XML Editor will be opened so that the file can be corrected."));
+							System.Security.SecurityElement.Escape(e.Message) + "\n\n The XML Editor will be opened so that the file can be corrected."));
 					errorDialog.Run();
 					errorDialog.Destroy();
 					LRFFile lrf = new LRFFile(destFile);
@@ -904,7 +904,7 @@ namespace PelmeVan
 							DialogFlags.DestroyWithParent ,
 							MessageType.Error,
 							ButtonsType.Close,
-							DisplayString("Failed to add LRF file '" + curFile + "'\n\nReason: " + e2.Message));
+							DisplayString("Failed to add LRF file '" + curFile + "'\n\nReason: " + System.Security.SecurityElement.Escape(e2.Message)));
 						errorDialog2.Run();
 						errorDialog2.Destroy();
 						// A file that still fails after editing stays copied on the stick but is
