@@ -150,8 +150,8 @@ namespace PelmeVan.Tests
 		}
 
 		// Jobs 7 and 8: new XML info and a new thumbnail are written into the LRF file, its
-		// objects stay reachable through the moved object index, and the book reads the new
-		// values.
+		// objects stay reachable through the moved object index (the same bytes however often
+		// they are asked for), and the book reads the new values.
 		[Test]
 		public void EditedInfoAndThumbnailAreWrittenIntoTheLRFFile()
 		{
@@ -165,6 +165,7 @@ namespace PelmeVan.Tests
 			File.WriteAllBytes(path, lrf.getAsBytes());
 
 			byte[] written = File.ReadAllBytes(path);
+			Assert.AreEqual(written, lrf.getAsBytes());
 			Assert.AreEqual(TestLRF.Objects[0], TestLRF.ReadObject(written, 0));
 			Assert.AreEqual(TestLRF.Objects[1], TestLRF.ReadObject(written, 1));
 			BookListItem item = itemFor(path);

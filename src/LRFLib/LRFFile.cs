@@ -224,13 +224,10 @@ namespace PelmeVan.LRFLib
 		// Correct file offsets
 		int newObjectDataOffset = xmlCompSize + gifSize + outHeader.Length;
 		int diff = newObjectDataOffset - originalLRFObjectOffset;
-		// This updates the stored field itself, so the shifted value is kept after the header is
-		// built.
-		objectIndexOffset = objectIndexOffset + diff;
-		bytesBuffer = BitConverter.GetBytes(objectIndexOffset);
+		// The stored fields keep the offsets as read, so every call shifts them by the same diff.
+		bytesBuffer = BitConverter.GetBytes(objectIndexOffset + diff);
 		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_OBJECTINDEXOFFSET, 8);
-		tocObjectOffset = tocObjectOffset + diff;
-		bytesBuffer = BitConverter.GetBytes(tocObjectOffset);
+		bytesBuffer = BitConverter.GetBytes(tocObjectOffset + diff);
 		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_TOCOBJECTOFFSET, 4);
 		
 		return(outHeader);
