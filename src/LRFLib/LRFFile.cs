@@ -255,7 +255,7 @@ namespace PelmeVan.LRFLib
 		Buffer.BlockCopy(lrfBytes, LRF_OFFSET_HEADER_UNKNOWN7, unknown7, 0, 20);
 		tocObjectID = BitConverter.ToInt32(lrfBytes, LRF_OFFSET_HEADER_TOCOBJECTID);
 		tocObjectOffset = BitConverter.ToInt32(lrfBytes, LRF_OFFSET_HEADER_TOCOBJECTOFFSET);
-		xmlCompSize = BitConverter.ToInt16(lrfBytes, LRF_OFFSET_HEADER_COMXMLSIZE);
+		xmlCompSize = BitConverter.ToUInt16(lrfBytes, LRF_OFFSET_HEADER_COMXMLSIZE);
 		thumbImageType = BitConverter.ToInt16(lrfBytes, LRF_OFFSET_HEADER_THUMBIMAGETYPE);
 		gifSize = BitConverter.ToInt32(lrfBytes, LRF_OFFSET_HEADER_GIFSIZE);
 	}
@@ -269,7 +269,7 @@ namespace PelmeVan.LRFLib
 		fileSize = tstfile.Length;
 		byte[] lrfData = new byte[fileSize];
 		byte[] readBuffer = new byte[4096];
-		FileStream readStream = new FileStream(filename, FileMode.Open);
+		FileStream readStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
 		
 		int bytesRead=0, idx=0;
 		
@@ -289,7 +289,7 @@ namespace PelmeVan.LRFLib
 		
 		parseHeader(lrfData);
 		
-		int xmlCompSize = BitConverter.ToInt16(lrfData, LRF_OFFSET_HEADER_COMXMLSIZE);
+		int xmlCompSize = BitConverter.ToUInt16(lrfData, LRF_OFFSET_HEADER_COMXMLSIZE);
 		// The compressed size includes the 4-byte length prefix, so anything under 4 cannot hold a
 		// block.
 		if ( xmlCompSize < 4 || LRF_OFFSET_UNCOMXML_SIZE + xmlCompSize > fileSize )
