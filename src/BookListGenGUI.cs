@@ -363,7 +363,9 @@ namespace PelmeVan
 
 		public void OnXMLEditWindowDeleteEvent(object o, DeleteEventArgs args)
 		{
-			xmlEditWindow.Hide();
+			// Closing the window is Cancel, so in corrupt-XML mode it also ends the nested main
+			// loop in OnAddButtonClicked.
+			OnCancelXMLEditButtonClicked(o, args);
 			args.RetVal = true;
 		}
 
@@ -891,7 +893,7 @@ namespace PelmeVan
 					corruptXMLFile = curFile;
 					xmlEditWindow.Show();
 					// A nested main loop blocks this foreach until the XML editor calls
-					// Application.Quit, on either OK or Cancel. Parsing is then retried on the
+					// Application.Quit, on OK, Cancel or closing the window. Parsing is then retried on the
 					// file as it now is.
 					Gtk.Application.Run();
 					try
