@@ -380,7 +380,7 @@ namespace PelmeVan
 					DisplayString("This LRF file has corrupt XML. Are you sure you want to quit without fixing it?"));
 				ResponseType response = (ResponseType)errorDialog.Run();
 				errorDialog.Destroy();
-				if (response == ResponseType.No)
+				if (response != ResponseType.Yes)
 				{
 					return;
 				}
@@ -436,7 +436,7 @@ namespace PelmeVan
 				DisplayString("Are you sure you want to update the LRF file with this XML Meta-Information?"));
 			ResponseType qresp = (ResponseType)questionDialog.Run();
 			questionDialog.Destroy();
-			if (qresp == ResponseType.No)
+			if (qresp != ResponseType.Yes)
 			{
 				return;
 			}
@@ -833,7 +833,7 @@ namespace PelmeVan
 						DisplayString(destFile + " already exists. Do you want to overwrite?"));
 					ResponseType response2 = (ResponseType)questionDialog.Run();
 					questionDialog.Destroy();
-					if (response2 == ResponseType.No)
+					if (response2 != ResponseType.Yes)
 					{
 						continue;
 					}
@@ -1024,7 +1024,8 @@ namespace PelmeVan
 				"Really delete the " + booklist.Selection.CountSelectedRows() + " selected LRF file(s)? They will be deleted from the memory stick and removed from the BookList.");
 			ResponseType response = (ResponseType)errorDialog.Run();
 			errorDialog.Destroy();
-			if (response == ResponseType.No)
+			// Only Yes deletes: closing the dialog or pressing Escape keeps the files.
+			if (response != ResponseType.Yes)
 			{
 				return;
 			}
@@ -1245,7 +1246,7 @@ namespace PelmeVan
 					"BookList file is missing. Do you want to create an empty BookList?");
 				ResponseType response = (ResponseType)questionDialog.Run();
 				questionDialog.Destroy();
-				if (response == ResponseType.No)
+				if (response != ResponseType.Yes)
 				{
 					librieRootEntry.GrabFocus();
 					return;
