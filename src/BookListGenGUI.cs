@@ -824,7 +824,10 @@ namespace PelmeVan
 			{
 				string destFile = librieFileStructure.LRFDirectory + System.IO.Path.DirectorySeparatorChar +
 					System.IO.Path.GetFileName(curFile);
-				if (File.Exists(destFile))
+				// A file picked from the book folder itself is already in place: it is listed, not
+				// copied onto itself.
+				bool inPlace = System.IO.Path.GetFullPath(curFile) == System.IO.Path.GetFullPath(destFile);
+				if (File.Exists(destFile) && !inPlace)
 				{
 					MessageDialog questionDialog = new MessageDialog(bookListWindow,
 						DialogFlags.DestroyWithParent ,
@@ -843,7 +846,10 @@ namespace PelmeVan
 				}
 				try
 				{
-					File.Copy(curFile, destFile);
+					if (!inPlace)
+					{
+						File.Copy(curFile, destFile);
+					}
 				}
 				catch (Exception e)
 				{
