@@ -1135,7 +1135,22 @@ namespace PelmeVan
 				System.Collections.ArrayList lrfFiles = librieFileStructure.GetLRFFiles();
 				foreach (string curFile in lrfFiles)
 				{
-					newBookList.AddItem(new BookListItem(new LRFFile(curFile), librieFileStructure.GetRelativeLocation(curFile), false));
+					// A file that can't be read is reported and left out of the rebuilt list.
+					try
+					{
+						newBookList.AddItem(new BookListItem(new LRFFile(curFile), librieFileStructure.GetRelativeLocation(curFile), false));
+					}
+					catch (Exception e)
+					{
+						MessageDialog errorDialog2 = new MessageDialog(bookListWindow,
+							DialogFlags.DestroyWithParent ,
+							MessageType.Error,
+							ButtonsType.Close,
+							DisplayString("Error occurred while loading '" + System.Security.SecurityElement.Escape(curFile) + "': " +
+								System.Security.SecurityElement.Escape(e.Message)));
+						errorDialog2.Run();
+						errorDialog2.Destroy();
+					}
 				}
 				try
 				{
