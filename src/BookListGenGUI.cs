@@ -646,9 +646,12 @@ namespace PelmeVan
 				// The old XML is walked element by element. Known fields are written from the
 				// edited item, and any other element is copied unchanged. So only elements already
 				// present in the file appear in the output, and a field that is missing stays
-				// missing.
-				while (reader.Read())
+				// missing. WriteNode leaves the reader on the node after the one it copied, and that
+				// node is taken next instead of being read past.
+				bool copied = false;
+				while (copied || reader.Read())
 				{
+					copied = false;
 					// Empty elements such as <Title /> fail this test and are not written to the
 					// new XML.
 					if (reader.NodeType == System.Xml.XmlNodeType.Element && !reader.IsEmptyElement)
@@ -700,6 +703,7 @@ namespace PelmeVan
 									// WriteNode copies the whole element with its children and
 									// moves the reader past it.
 									writer.WriteNode(reader, false);
+									copied = true;
 									break;
 							}
 						}
@@ -707,6 +711,7 @@ namespace PelmeVan
 					else if ((reader.NodeType == System.Xml.XmlNodeType.EndElement && reader.Name == "BookInfo") || reader.Name == "DocInfo")
 					{
 						writer.WriteNode(reader, false);
+						copied = true;
 					}
 				}
 				writer.WriteEndDocument();
