@@ -590,7 +590,7 @@ namespace PelmeVan
 					// at the running offset until Read returns 0.
 					imageBytes = new byte[new System.IO.FileInfo(thumbnailPath).Length];
 					byte[] buffer = new byte[4096];
-					System.IO.FileStream infile = new System.IO.FileStream(thumbnailPath, System.IO.FileMode.Open);
+					System.IO.FileStream infile = new System.IO.FileStream(thumbnailPath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 					int bytesRead;
 					int byteOffset;
 					byteOffset = 0;
