@@ -149,7 +149,7 @@ namespace PelmeVan
 
 		private void initializeList()
 		{
-			bookListLocationLabel.Markup = DisplayString("<b>BookList on " + librieFileStructure.BasePath + "</b>");
+			bookListLocationLabel.Markup = DisplayString("<b>BookList on " + System.Security.SecurityElement.Escape(librieFileStructure.BasePath) + "</b>");
 			ListStore prevModel = (ListStore)booklist.Model;
 			// Clearing fires RowDeleted once per row. With realTimeUpdate off, those events do not
 			// save a half-empty list over the index file.
@@ -838,7 +838,7 @@ namespace PelmeVan
 						DialogFlags.DestroyWithParent ,
 						MessageType.Warning,
 						ButtonsType.YesNo,
-						DisplayString(destFile + " already exists. Do you want to overwrite?"));
+						DisplayString(System.Security.SecurityElement.Escape(destFile) + " already exists. Do you want to overwrite?"));
 					ResponseType response2 = (ResponseType)questionDialog.Run();
 					questionDialog.Destroy();
 					if (response2 != ResponseType.Yes)
@@ -1063,9 +1063,9 @@ namespace PelmeVan
 						DialogFlags.DestroyWithParent ,
 						MessageType.Warning,
 						ButtonsType.Close,
-						DisplayString("LRF File does not exist: " + librieFileStructure.LRFDirectory +
+						DisplayString("LRF File does not exist: " + System.Security.SecurityElement.Escape(librieFileStructure.LRFDirectory +
 							System.IO.Path.DirectorySeparatorChar +
-							fileName));
+							fileName)));
 					questionDialog.Run();
 					questionDialog.Destroy();
 				}
