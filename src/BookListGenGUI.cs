@@ -904,8 +904,8 @@ namespace PelmeVan
 					corruptXMLFile = curFile;
 					xmlEditWindow.Show();
 					// A nested main loop blocks this foreach until the XML editor calls
-					// Application.Quit, on OK, Cancel or closing the window. Parsing is then retried on the
-					// file as it now is.
+					// Application.Quit, on OK, Cancel or closing the window. Parsing is then
+					// retried on the file as it now is.
 					Gtk.Application.Run();
 					try
 					{
