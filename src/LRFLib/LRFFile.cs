@@ -94,7 +94,7 @@ namespace PelmeVan.LRFLib
 			
 			// Determine thumbnail type
 			if ( gifSize > 0 ) {
-				if ( bytesGIFData[1] == LRF_OFFSET_HEADER_GIFSIZE && bytesGIFData[2] == LRF_OFFSET_HEADER_THUMBIMAGETYPE && bytesGIFData[3] == 'G' )
+				if ( bytesGIFData[1] == 'P' && bytesGIFData[2] == 'N' && bytesGIFData[3] == 'G' )
 					thumbImageType = 0x12;
 				else if ( bytesGIFData[0] == 'B' && bytesGIFData[1] == 'M' )
 					thumbImageType = 0x13;
