@@ -15,6 +15,7 @@ namespace PelmeVan.LRFLib
 	public const int WORD_SIZE = 2;
 	public const int DWORD_SIZE = 4; // sizeof(DWORD)
 	public const int QWORD_SIZE = 8; // sizeof(QWORD)
+	public const int LRF_OBJECTINDEX_ENTRY_SIZE = 16;
 
 	public const int LRF_OFFSET_UNCOMXML_SIZE = 84;
 	public const int LRF_OFFSET_COMXML_DATA = 88;
@@ -152,9 +153,9 @@ namespace PelmeVan.LRFLib
 		{
 			// Each object index entry is 16 bytes long, with the object's 32-bit file offset 4
 			// bytes into the entry; that offset is shifted in place by diff.
-			relOffset = BitConverter.ToInt32(lrfData, (int)(objectIndexOffset + LRF_OFFSET_HEADER_NUMOBJECTS * i + 4));
+			relOffset = BitConverter.ToInt32(lrfData, (int)(objectIndexOffset + LRF_OBJECTINDEX_ENTRY_SIZE * i + 4));
 			outOffset = BitConverter.GetBytes(relOffset + diff);
-			Buffer.BlockCopy(outOffset, 0, lrfData, (int)(objectIndexOffset + LRF_OFFSET_HEADER_NUMOBJECTS * i + 4), 4);
+			Buffer.BlockCopy(outOffset, 0, lrfData, (int)(objectIndexOffset + LRF_OBJECTINDEX_ENTRY_SIZE * i + 4), 4);
 		}
 	}
 	
@@ -310,7 +311,7 @@ namespace PelmeVan.LRFLib
 		// The index must lie inside the object data, with room for numObjects 16-byte entries
 		// before the end of the file.
 		if ( numObjects < 0 || objectIndexOffset < originalLRFObjectOffset || objectIndexOffset > fileSize
-		     || numObjects > (fileSize - objectIndexOffset) / LRF_OFFSET_HEADER_NUMOBJECTS )
+		     || numObjects > (fileSize - objectIndexOffset) / LRF_OBJECTINDEX_ENTRY_SIZE )
 			throw new PelmeVanException("Invalid object index in LRF header");
 		
 		int binaryBufferStart = LRF_OFFSET_UNCOMXML_SIZE+xmlCompSize+gifSize;
