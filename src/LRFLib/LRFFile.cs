@@ -138,10 +138,10 @@ namespace PelmeVan.LRFLib
 		int compSize = defl.Deflate(tempBuffer);
 		// The stored block is a 4-byte uncompressed length followed by the deflate stream, and the
 		// header's compressed size counts both.
-		bytesCompXMLInfoBlock = new byte[compSize + 4];
+		bytesCompXMLInfoBlock = new byte[compSize + DWORD_SIZE];
 		byte[] bytesBuffer = BitConverter.GetBytes(bytesXMLInfoBlock.Length);
-		Buffer.BlockCopy(bytesBuffer, 0, bytesCompXMLInfoBlock, 0, 4);
-		Buffer.BlockCopy(tempBuffer, 0, bytesCompXMLInfoBlock, 4, compSize);
+		Buffer.BlockCopy(bytesBuffer, 0, bytesCompXMLInfoBlock, 0, DWORD_SIZE);
+		Buffer.BlockCopy(tempBuffer, 0, bytesCompXMLInfoBlock, DWORD_SIZE, compSize);
 		xmlCompSize = bytesCompXMLInfoBlock.Length;
 	}
 
@@ -153,9 +153,9 @@ namespace PelmeVan.LRFLib
 		{
 			// Each object index entry is 16 bytes long, with the object's 32-bit file offset 4
 			// bytes into the entry; that offset is shifted in place by diff.
-			relOffset = BitConverter.ToInt32(lrfData, (int)(objectIndexOffset + LRF_OBJECTINDEX_ENTRY_SIZE * i + 4));
+			relOffset = BitConverter.ToInt32(lrfData, (int)(objectIndexOffset + LRF_OBJECTINDEX_ENTRY_SIZE * i + DWORD_SIZE));
 			outOffset = BitConverter.GetBytes(relOffset + diff);
-			Buffer.BlockCopy(outOffset, 0, lrfData, (int)(objectIndexOffset + LRF_OBJECTINDEX_ENTRY_SIZE * i + 4), 4);
+			Buffer.BlockCopy(outOffset, 0, lrfData, (int)(objectIndexOffset + LRF_OBJECTINDEX_ENTRY_SIZE * i + DWORD_SIZE), DWORD_SIZE);
 		}
 	}
 	
@@ -187,49 +187,49 @@ namespace PelmeVan.LRFLib
 		byte[] outHeader = new byte[LRF_OFFSET_UNCOMXML_SIZE];
 		// Fields are written in the platform's byte order by BitConverter and truncated to the
 		// width of each header slot.
-		Buffer.BlockCopy(lrfSignature, 0, outHeader, 0, 8);
+		Buffer.BlockCopy(lrfSignature, 0, outHeader, LRF_OFFSET_HEADER_SIGNATURE, 8);
 		byte[] bytesBuffer = BitConverter.GetBytes(version);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_VERSION, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_VERSION, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(pseudoEncryption);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_PSEUDOENCRYPTION, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_PSEUDOENCRYPTION, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(rootObjectID);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_ROOTOBJECTID, 4);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_ROOTOBJECTID, DWORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(numObjects);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_NUMOBJECTS, 8);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_NUMOBJECTS, QWORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(unknown1);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN1, 4);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN1, DWORD_SIZE);
 		outHeader[LRF_OFFSET_HEADER_FLAGS] = flags;
 		outHeader[LRF_OFFSET_HEADER_UNKNOWN2] = unknown2;
 		bytesBuffer = BitConverter.GetBytes(unknown3);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN3, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN3, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(unknown4);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN4, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN4, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(height);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_HEIGHT, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_HEIGHT, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(width);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_WIDTH, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_WIDTH, WORD_SIZE);
 		outHeader[LRF_OFFSET_HEADER_UNKNOWN5] = unknown5;
 		outHeader[LRF_OFFSET_HEADER_UNKNOWN6] = unknown6;
 		Buffer.BlockCopy(unknown7, 0, outHeader, LRF_OFFSET_HEADER_UNKNOWN7, 20);
 		bytesBuffer = BitConverter.GetBytes(tocObjectID);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_TOCOBJECTID, 4);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_TOCOBJECTID, DWORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(xmlCompSize);
 		// Only the low 2 bytes of the compressed XML size are written, matching the 16-bit field
 		// that parseHeader reads.
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_COMXMLSIZE, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_COMXMLSIZE, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(thumbImageType);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_THUMBIMAGETYPE, 2);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_THUMBIMAGETYPE, WORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(gifSize);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_GIFSIZE, 4);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_GIFSIZE, DWORD_SIZE);
 				
 		// Correct file offsets
 		int newObjectDataOffset = xmlCompSize + gifSize + outHeader.Length;
 		int diff = newObjectDataOffset - originalLRFObjectOffset;
 		// The stored fields keep the offsets as read, so every call shifts them by the same diff.
 		bytesBuffer = BitConverter.GetBytes(objectIndexOffset + diff);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_OBJECTINDEXOFFSET, 8);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_OBJECTINDEXOFFSET, QWORD_SIZE);
 		bytesBuffer = BitConverter.GetBytes(tocObjectOffset + diff);
-		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_TOCOBJECTOFFSET, 4);
+		Buffer.BlockCopy(bytesBuffer, 0, outHeader, LRF_OFFSET_HEADER_TOCOBJECTOFFSET, DWORD_SIZE);
 		
 		return(outHeader);
 	}
@@ -237,7 +237,7 @@ namespace PelmeVan.LRFLib
 	private void parseHeader(byte[] lrfBytes)
 	{
 		lrfSignature = new byte[8];
-		Buffer.BlockCopy(lrfBytes, 0, lrfSignature, 0, 8);
+		Buffer.BlockCopy(lrfBytes, LRF_OFFSET_HEADER_SIGNATURE, lrfSignature, 0, 8);
 		version = BitConverter.ToInt16(lrfBytes, LRF_OFFSET_HEADER_VERSION);
 		pseudoEncryption = BitConverter.ToInt16(lrfBytes, LRF_OFFSET_HEADER_PSEUDOENCRYPTION);
 		rootObjectID = BitConverter.ToInt32(lrfBytes, LRF_OFFSET_HEADER_ROOTOBJECTID);
@@ -293,11 +293,11 @@ namespace PelmeVan.LRFLib
 		int xmlCompSize = BitConverter.ToUInt16(lrfData, LRF_OFFSET_HEADER_COMXMLSIZE);
 		// The compressed size includes the 4-byte length prefix, so anything under 4 cannot hold a
 		// block.
-		if ( xmlCompSize < 4 || LRF_OFFSET_UNCOMXML_SIZE + xmlCompSize > fileSize )
+		if ( xmlCompSize < DWORD_SIZE || LRF_OFFSET_UNCOMXML_SIZE + xmlCompSize > fileSize )
 			throw new PelmeVanException("Invalid compressed XML info size in LRF header");
 		// The 4-byte prefix is skipped; only the deflate stream from offset 88 is copied.
-		byte[] bytesCompXMLInfoBlock = new byte[xmlCompSize-4];
-		Buffer.BlockCopy(lrfData, LRF_OFFSET_COMXML_DATA, bytesCompXMLInfoBlock, 0, xmlCompSize-4);
+		byte[] bytesCompXMLInfoBlock = new byte[xmlCompSize-DWORD_SIZE];
+		Buffer.BlockCopy(lrfData, LRF_OFFSET_COMXML_DATA, bytesCompXMLInfoBlock, 0, xmlCompSize-DWORD_SIZE);
 
 		int gifSize = BitConverter.ToInt32(lrfData, LRF_OFFSET_HEADER_GIFSIZE);
 		if ( gifSize < 0 || (long)LRF_OFFSET_UNCOMXML_SIZE + xmlCompSize + gifSize > fileSize )
