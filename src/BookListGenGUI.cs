@@ -517,7 +517,7 @@ namespace PelmeVan
 								/* This means the XML is in the format <Element /> */
 								continue;
 							}
-							switch (String.Intern(reader.Name))
+							switch (reader.Name)
 							{
 								case "FreeText":
 									descriptionEditEntry.Text = DisplayString(reader.ReadElementString().Trim());
@@ -665,7 +665,7 @@ namespace PelmeVan
 							writer.WriteStartElement("DocInfo");
 						}
 						else {
-							switch (String.Intern(reader.Name))
+							switch (reader.Name)
 							{
 								case "BookID":
 									writer.WriteStartElement("BookID");
@@ -791,7 +791,7 @@ namespace PelmeVan
 							/* This means the XML is in the format <Element /> */
 							continue;
 						}
-						switch (String.Intern(reader.Name))
+						switch (reader.Name)
 						{
 							case "FreeText":
 								descriptionEditEntry.Text = DisplayString(reader.ReadElementString().Trim());
