@@ -322,7 +322,7 @@ namespace PelmeVan
 		public void OnEditFullXMLButtonClicked(object o, EventArgs args)
 		{
 			TreeModel model = booklist.Model;
-			BookListItem item = (BookListItem)((ListStore)model).GetValue(selectedBookIterator, 3);
+			BookListItem item = (BookListItem)model.GetValue(selectedBookIterator, 3);
 			// The file name is the part after the last "/". With no "/", LastIndexOf gives -1 and
 			// the whole Location is used. Only the name is kept, and it is always looked up in
 			// LRFDirectory.
@@ -465,7 +465,7 @@ namespace PelmeVan
 			else
 			{
 				TreeModel model = booklist.Model;
-				BookListItem item = (BookListItem)((ListStore)model).GetValue(selectedBookIterator, 3);
+				BookListItem item = (BookListItem)model.GetValue(selectedBookIterator, 3);
 				int locationStart = item.Location.LastIndexOf("/");
 				string fileName = item.Location.Substring((locationStart + 1));
 				string destPath = librieFileStructure.LRFDirectory + System.IO.Path.DirectorySeparatorChar + fileName;
@@ -491,7 +491,7 @@ namespace PelmeVan
 					stream.Close();
 					/* Update item in book list! */
 					BookListItem newItem = new BookListItem(new LRFFile(destPath), librieFileStructure.GetRelativeLocation(destPath), false);
-					((ListStore)model).SetValue(selectedBookIterator, 3, newItem);
+					model.SetValue(selectedBookIterator, 3, newItem);
 					thumbnailEditEntry.Text = DisplayString("");
 					authorEditEntry.Text = DisplayString(newItem.Author);
 					authorReadingEditEntry.Text = DisplayString(newItem.AuthorReading);
@@ -557,7 +557,7 @@ namespace PelmeVan
 		public void OnOKEditButtonClicked(object o, EventArgs args)
 		{
 			TreeModel model = booklist.Model;
-			BookListItem item = (BookListItem)((ListStore)model).GetValue(selectedBookIterator, 3);
+			BookListItem item = (BookListItem)model.GetValue(selectedBookIterator, 3);
 			item.Author = AcceptString(authorEditEntry.Text);
 			item.AuthorReading = AcceptString(authorReadingEditEntry.Text);
 			item.Title = AcceptString(titleEditEntry.Text);
@@ -741,11 +741,11 @@ namespace PelmeVan
 		{
 			TreeModel model = booklist.Model;
 			TreeIter iter;
-			((ListStore)model).GetIter(out iter, args.Path);
+			model.GetIter(out iter, args.Path);
 			// The edit windows act on this iterator later. This relies on ListStore iterators
 			// staying valid while rows are added or removed elsewhere.
 			selectedBookIterator = iter;
-			BookListItem item = (BookListItem)((ListStore)model).GetValue(iter, 3);
+			BookListItem item = (BookListItem)model.GetValue(iter, 3);
 			thumbnailEditEntry.Text = DisplayString("");
 			authorEditEntry.Text = DisplayString(item.Author);
 			authorReadingEditEntry.Text = DisplayString(item.AuthorReading);
@@ -975,7 +975,7 @@ namespace PelmeVan
 
 		public void OnPreferencesButtonClicked(object o, EventArgs args)
 		{
-			bookListSortOrder.SetHistory((uint)sortType);
+			bookListSortOrder.SetHistory(sortType);
 			librieRootEntry.Text = librieRootDir;
 			preferencesWindow.Show();
 		}
@@ -1046,13 +1046,13 @@ namespace PelmeVan
 			System.Collections.ArrayList dupArray = new System.Collections.ArrayList();
 			foreach (TreePath curTree in selectedRows)
 			{
-				((ListStore)model).GetIter(out iter, curTree);
+				model.GetIter(out iter, curTree);
 				dupArray.Add(iter);
 			}
 			foreach (TreeIter curTree in dupArray)
 			{
 				iter = curTree;
-				BookListItem item = (BookListItem)((ListStore)model).GetValue(iter, 3);
+				BookListItem item = (BookListItem)model.GetValue(iter, 3);
 				int locationStart = item.Location.LastIndexOf("/");
 				string fileName = item.Location.Substring((locationStart + 1));
 				// A book whose file is already gone is still removed from the list after the
