@@ -290,7 +290,6 @@ namespace PelmeVan.LRFLib
 		
 		parseHeader(lrfData);
 		
-		int xmlCompSize = BitConverter.ToUInt16(lrfData, LRF_OFFSET_HEADER_COMXMLSIZE);
 		// The compressed size includes the 4-byte length prefix, so anything under 4 cannot hold a
 		// block.
 		if ( xmlCompSize < DWORD_SIZE || LRF_OFFSET_UNCOMXML_SIZE + xmlCompSize > fileSize )
@@ -299,7 +298,6 @@ namespace PelmeVan.LRFLib
 		byte[] bytesCompXMLInfoBlock = new byte[xmlCompSize-DWORD_SIZE];
 		Buffer.BlockCopy(lrfData, LRF_OFFSET_COMXML_DATA, bytesCompXMLInfoBlock, 0, xmlCompSize-DWORD_SIZE);
 
-		int gifSize = BitConverter.ToInt32(lrfData, LRF_OFFSET_HEADER_GIFSIZE);
 		if ( gifSize < 0 || (long)LRF_OFFSET_UNCOMXML_SIZE + xmlCompSize + gifSize > fileSize )
 			throw new PelmeVanException("Invalid thumbnail size in LRF header");
 		bytesGIFData = new byte[gifSize];
