@@ -52,7 +52,7 @@ namespace PelmeVan.Tests
 			return result;
 		}
 
-		// Jobs 1 and 10: the settings saved by Preferences are there on the next start.
+		// The settings saved by Preferences are there on the next start.
 		[Test]
 		public void SettingsWrittenByPreferencesAreReadOnTheNextStart()
 		{
@@ -67,7 +67,7 @@ namespace PelmeVan.Tests
 			Assert.AreEqual(2, next.GetInt("//BookListGen//Preferences//set[@key='sortorder']"));
 		}
 
-		// Job 2: the reader's folders are laid out under the root; the list file itself is
+		// The reader's folders are laid out under the root; the list file itself is
 		// offered later by Preferences.
 		[Test]
 		public void CreateDirStructureLaysOutTheStick()
@@ -79,7 +79,7 @@ namespace PelmeVan.Tests
 			Assert.IsFalse(File.Exists(fs.IndexFilename));
 		}
 
-		// Job 4: an added book is listed with its metadata, thumbnail, location and size, and
+		// An added book is listed with its metadata, thumbnail, location and size, and
 		// reads back the same from the list file.
 		[Test]
 		public void AddedBookReadsBackFromTheListFile()
@@ -102,7 +102,7 @@ namespace PelmeVan.Tests
 			Assert.AreEqual(Thumbnail, item.GIFData);
 		}
 
-		// Job 3: the list is shown by title or by author when Preferences say so.
+		// The list is shown by title or by author when Preferences say so.
 		[Test]
 		public void SortsOrderByTitleAndByAuthorIgnoringCase()
 		{
@@ -117,7 +117,7 @@ namespace PelmeVan.Tests
 			Assert.AreEqual(new string[] { "b title", "A title", "C title" }, titles(list));
 		}
 
-		// Jobs 5 and 9: after a remove or a drag the list file holds the rows as shown, and
+		// After a remove or a drag the list file holds the rows as shown, and
 		// nothing of the longer list before.
 		[Test]
 		public void SavingReplacesTheListFileInTheNewOrder()
@@ -138,7 +138,7 @@ namespace PelmeVan.Tests
 			Assert.AreEqual(new string[] { "Third", "First" }, titles(new BookList.BookList(fs.IndexFilename)));
 		}
 
-		// Job 6: Refresh rebuilds the list from every LRF file in the book folder.
+		// Refresh rebuilds the list from every LRF file in the book folder.
 		[Test]
 		public void GetLRFFilesListsEveryLRFFileInTheBookFolder()
 		{
@@ -149,7 +149,7 @@ namespace PelmeVan.Tests
 			Assert.AreEqual(new string[] { lower, upper }, fs.GetLRFFiles().ToArray(typeof(string)));
 		}
 
-		// Jobs 7 and 8: new XML info and a new thumbnail are written into the LRF file, its
+		// New XML info and a new thumbnail are written into the LRF file, its
 		// objects stay reachable through the moved object index (the same bytes however often
 		// they are asked for), and the book reads the new values.
 		[Test]
@@ -174,8 +174,8 @@ namespace PelmeVan.Tests
 			Assert.AreEqual(newThumbnail, item.GIFData);
 		}
 
-		// Job 4 opens the XML editor on exactly this exception; a field that is missing reads
-		// as empty.
+		// Adding a book opens the XML editor on exactly this exception; a field that is missing
+		// reads as empty.
 		[Test]
 		public void XMLInfoRules()
 		{
